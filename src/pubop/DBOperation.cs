@@ -11,7 +11,7 @@ namespace DALRORIA.pubop
     public class DBOperation
     {
         public static SqlConnection sqlCon;
-        string ConServerStr = "server=10.0.0.4;database=mes_db;uid=sa;password=YOUR_DB_PASSWORD;Max Pool Size = 512;";
+        string ConServerStr = System.Configuration.ConfigurationManager.ConnectionStrings["mes_db"].ConnectionString;
         public DBOperation()
         {
             if (sqlCon == null)

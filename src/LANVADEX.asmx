@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="LANVADEX.asmx.cs" Class="DALRORIA.LANVADEX" %>
