@@ -14,6 +14,11 @@ namespace DALRORIA
     {
         #region<声明对象>
         private DBOperation dbOperation = new DBOperation();
+        protected override void Dispose(bool disposing)
+        {
+            dbOperation.Dispose();
+            base.Dispose(disposing);
+        }
         #endregion
         #region
         [WebMethod(Description = "发送序号给镭雕机")]

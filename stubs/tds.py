@@ -83,10 +83,18 @@ def parameters(b, i):
             size = b[i + 3]
             value = int.from_bytes(b[i + 4:i + 4 + size], 'little', signed=True) if size else None
             i += 4 + size
-        else:  # NVARCHAR 0xE7 or VARCHAR 0xA7: max length, collation, length
+        elif b[i + 2:i + 4] != b'\xff\xff':  # NVARCHAR 0xE7 or VARCHAR 0xA7: max length, collation, length
             size, = struct.unpack_from('<H', b, i + 9)
             value = None if size == 0xFFFF else b[i + 11:i + 11 + size].decode('utf-16-le' if kind == 0xE7 else 'cp1252')
             i += 11 + (0 if value is None else size)
+        else:  # (N)VARCHAR(MAX): collation, total length, then chunks up to an empty one
+            value, i = (None if b[i + 9:i + 17] == b'\xff' * 8 else b''), i + 17
+            while value is not None:
+                size, = struct.unpack_from('<I', b, i)
+                value, i = value + b[i + 4:i + 4 + size], i + 4 + size
+                if not size:
+                    value = value.decode('utf-16-le' if kind == 0xE7 else 'cp1252')
+                    break
         found.append((name, status, value))
     return found
 

@@ -10,7 +10,7 @@ namespace DALRORIA.pubop
     /// </summary>
     public class DBOperation
     {
-        public static SqlConnection sqlCon;
+        public SqlConnection sqlCon;
         string ConServerStr = System.Configuration.ConfigurationManager.ConnectionStrings["mes_db"].ConnectionString;
         public DBOperation()
         {
@@ -48,6 +48,7 @@ namespace DALRORIA.pubop
             }
             catch (Exception expEmpName)
             {
+                cmesEMPname = expEmpName.Message;
             }
             return cmesEMPname;
         }
@@ -71,6 +72,7 @@ namespace DALRORIA.pubop
             }
             catch (Exception expEmpName)
             {
+                cmesEMPname = expEmpName.Message;
             }
             return cmesEMPname;
         }
@@ -94,6 +96,7 @@ namespace DALRORIA.pubop
             }
             catch (Exception expEmpName)
             {
+                cmesEMPname = expEmpName.Message;
             }
             return cmesEMPname;
         }
@@ -140,10 +143,10 @@ namespace DALRORIA.pubop
                 myCmd.Connection = sqlCon;
                 myCmd.CommandText = cmdText;
                 myCmd.CommandType = CommandType.StoredProcedure;
-                myCmd.Parameters.Add(new SqlParameter("@sSNList", SqlDbType.VarChar, 4000)).Direction = ParameterDirection.Input;
+                myCmd.Parameters.Add(new SqlParameter("@sSNList", SqlDbType.VarChar, -1)).Direction = ParameterDirection.Input;
                 myCmd.Parameters["@sSNList"].Value = sSN;
 
-                myCmd.Parameters.Add(new SqlParameter("@sSNList2", SqlDbType.VarChar, 4000)).Direction = ParameterDirection.Input;
+                myCmd.Parameters.Add(new SqlParameter("@sSNList2", SqlDbType.VarChar, -1)).Direction = ParameterDirection.Input;
                 myCmd.Parameters["@sSNList2"].Value = sSN2;
                 myCmd.Parameters.Add(new SqlParameter("@IP", SqlDbType.VarChar, 20)).Direction = ParameterDirection.Input;
                 myCmd.Parameters["@IP"].Value = strIp;
@@ -157,6 +160,7 @@ namespace DALRORIA.pubop
             }
             catch (Exception exp)
             {
+                sreturn = exp.Message;
             }
            
             return sreturn;
