@@ -50,7 +50,7 @@ public class LANVADEXTests(Service service) : IClassFixture<Service>
         Assert.Equal("0", service.Call("CheckMESWOExist", ("swo", "NO-SUCH-WO")));
         var answers = new string[200];
         var ready = new Barrier(answers.Length);
-        var together = answers.Select((_, i) => new Thread(() => answers[i] = ready.SignalAndWait(60000) ? service.Call("CheckMESWOExist", ("swo", "WO1")) : "")).ToList();
+        var together = answers.Select((_, i) => new Thread(() => { ready.SignalAndWait(); answers[i] = service.Call("CheckMESWOExist", ("swo", "WO1")); })).ToList();
         together.ForEach(thread => thread.Start());
         together.ForEach(thread => thread.Join());
         Assert.All(answers, answer => Assert.Equal("PN-100;MODEL-A", answer));
