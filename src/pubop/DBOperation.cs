@@ -32,73 +32,73 @@ namespace DALRORIA.pubop
         #region//判断Mes工单是否存在
         public string CheckMESWOExist(string swo)
         {
-            string cmesEMPname = "0";
+            string sres = "0";
             try
             {
                 string smes = @"select  ISNULL(B.PART_NO,'0') AS PART_NO , ISNULL(C.MODEL_NAME,'0') AS MODEL_NAME From G_WO_BASE A left join SYS_PART B on A.MODEL_ID=B.ID  left join SYS_MODEL c on a.MODEL_NAMEID=c.MODEL_ID where   WORK_ORDER=@WO";
-                SqlCommand sqlCmdEmpName = new SqlCommand(smes, sqlCon);
-                sqlCmdEmpName.Parameters.Add("@WO", SqlDbType.VarChar, 20).Value = swo;
-                SqlDataReader drEmpName = sqlCmdEmpName.ExecuteReader();
-                if (drEmpName.Read())
+                SqlCommand myCmd = new SqlCommand(smes, sqlCon);
+                myCmd.Parameters.Add("@WO", SqlDbType.VarChar, 20).Value = swo;
+                SqlDataReader dr = myCmd.ExecuteReader();
+                if (dr.Read())
                 {
-                    cmesEMPname = drEmpName[0].ToString()+";"+drEmpName[1].ToString();
+                    sres = dr[0].ToString()+";"+dr[1].ToString();
                 }
-                drEmpName.Close();
-                sqlCmdEmpName.Dispose();
+                dr.Close();
+                myCmd.Dispose();
             }
-            catch (Exception expEmpName)
+            catch (Exception exp)
             {
-                cmesEMPname = expEmpName.Message;
+                sres = exp.Message;
             }
-            return cmesEMPname;
+            return sres;
         }
         #endregion
         #region//判断镭雕机获取sn是否否在MES系统重复
         public string GetMESWOSNPrintStatus(string sSN)
         {
-            string cmesEMPname = "0";
+            string sres = "0";
             try
             {
                 string smes = @"select top 1 SERIAL_NUMBER From G_SN_STATUS  where LOTPIECEFLAG='BYPIECE' and   (StationTag is  null)    and SERIAL_NUMBER=@SN";
-                SqlCommand sqlCmdEmpName = new SqlCommand(smes, sqlCon);
-                sqlCmdEmpName.Parameters.Add("@SN", SqlDbType.VarChar, 80).Value = sSN;
-                SqlDataReader drEmpName = sqlCmdEmpName.ExecuteReader();
-                if (drEmpName.Read())
+                SqlCommand myCmd = new SqlCommand(smes, sqlCon);
+                myCmd.Parameters.Add("@SN", SqlDbType.VarChar, 80).Value = sSN;
+                SqlDataReader dr = myCmd.ExecuteReader();
+                if (dr.Read())
                 {
-                    cmesEMPname = drEmpName[0].ToString();
+                    sres = dr[0].ToString();
                 }
-                drEmpName.Close();
-                sqlCmdEmpName.Dispose();
+                dr.Close();
+                myCmd.Dispose();
             }
-            catch (Exception expEmpName)
+            catch (Exception exp)
             {
-                cmesEMPname = expEmpName.Message;
+                sres = exp.Message;
             }
-            return cmesEMPname;
+            return sres;
         }
         #endregion
         #region//取得工单还没的印的sn个数（工单没有号，为空sn个数）
         public string GetMESWONotPrintSN(string swo)
         {
-            string cmesEMPname = "0";
+            string sres = "0";
             try
             {
                 string smes = @"select  count(*) as isncount From G_SN_STATUS  where LOTPIECEFLAG='BYPIECE' and   (StationTag is null) and (SMTSendTime is Null)  and WORK_ORDER=@WO";
-                SqlCommand sqlCmdEmpName = new SqlCommand(smes, sqlCon);
-                sqlCmdEmpName.Parameters.Add("@WO", SqlDbType.VarChar, 20).Value = swo;
-                SqlDataReader drEmpName = sqlCmdEmpName.ExecuteReader();
-                if (drEmpName.Read())
+                SqlCommand myCmd = new SqlCommand(smes, sqlCon);
+                myCmd.Parameters.Add("@WO", SqlDbType.VarChar, 20).Value = swo;
+                SqlDataReader dr = myCmd.ExecuteReader();
+                if (dr.Read())
                 {
-                    cmesEMPname = drEmpName[0].ToString();
+                    sres = dr[0].ToString();
                 }
-                drEmpName.Close();
-                sqlCmdEmpName.Dispose();
+                dr.Close();
+                myCmd.Dispose();
             }
-            catch (Exception expEmpName)
+            catch (Exception exp)
             {
-                cmesEMPname = expEmpName.Message;
+                sres = exp.Message;
             }
-            return cmesEMPname;
+            return sres;
         }
         private string GetIpAddress()
         {
