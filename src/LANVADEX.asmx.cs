@@ -24,7 +24,7 @@ namespace DALRORIA
         [WebMethod(Description = "发送序号给镭雕机")]
         public string SendSMTSN(string swo, string sTerminalID, int icount)
         {
-          return  dbOperation.SendSMTSN(swo, sTerminalID, icount).ToString();
+          return  dbOperation.SendSMTSN(swo, sTerminalID, icount);
         }
         #region
         [WebMethod(Description = "已经镭雕获取的SN，查询是否可以再次获取")]
@@ -37,21 +37,21 @@ namespace DALRORIA
         [WebMethod(Description = "查询工单没有列印的 SN总个数")]
         public string GetMESWONotPrintSN(string swo)
         {
-            return dbOperation.GetMESWONotPrintSN(swo).ToString();
+            return dbOperation.GetMESWONotPrintSN(swo);
         }
         #endregion
         #region
         [WebMethod(Description = "查询MES工单是否存在")]
         public string CheckMESWOExist(string swo)
         {
-            return dbOperation.CheckMESWOExist(swo).ToString();
+            return dbOperation.CheckMESWOExist(swo);
         }
         #endregion
         #region
         [WebMethod(Description = "上传已经打印的SN到MES")]
         public string UploadMESSN(string sSNList, string sTerminalID)
         {
-            return dbOperation.UploadMESSN(sSNList, sTerminalID).ToString();
+            return dbOperation.UploadMESSN(sSNList, sTerminalID);
         }
         #endregion
         #endregion

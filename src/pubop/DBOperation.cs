@@ -111,7 +111,6 @@ namespace DALRORIA.pubop
         #region//上传镭雕完成的SN
         public string UploadMESSN(string sSNList, string sTerminalID)
         {
-            string sres = "";
             string sSN = "";
             string sSN2 = "";
             string sreturn = "Result=";
@@ -119,12 +118,11 @@ namespace DALRORIA.pubop
             IPHostEntry ipHost = Dns.GetHostByName(AddressIP);
             IPAddress ipAddress = ipHost.AddressList[0];
             string strIp = ipAddress.ToString();
-            sres = sSNList;
-            string[] s = sres.Split(';');
+            string[] s = sSNList.Split(';');
             foreach (string v in s)
             {
-                sSN = sSN + "'" + v.ToString().Replace("'", "''") + "',";
-                sSN2 = sSN2 + v.ToString() + ",";
+                sSN = sSN + "'" + v.Replace("'", "''") + "',";
+                sSN2 = sSN2 + v + ",";
             }
             if (sSN.Substring(sSN.Length - 1, 1) == ",")
             {
